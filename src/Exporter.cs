@@ -661,7 +661,8 @@ namespace V16Exporter
                 OutputFormatter.OutputException(e);
                 Zap16Location = null;
             }
-            // Starts a headless Openness instance; CloseProjectImplementation disposes it.
+            // Starts a headless Openness instance; CloseProjectImplementation disposes it, or the catch
+            // below when the project can't be opened.
             TiaInstance = new TiaPortal(TiaPortalMode.WithoutUserInterface);
             try
             {
@@ -678,6 +679,8 @@ namespace V16Exporter
                     OutputFormatter.OutputFatalError("Your project is already open in another application, please close it before export");
                 else if (e.Message.ToLower().Contains("is not member of"))
                     OutputFormatter.OutputFatalError("Your account is not part of the Openness users group, please add it and reboot in order to be able to run Openness");
+                TiaInstance.Dispose();
+                TiaInstance = null;
             }
             return null;
         }
@@ -782,11 +785,13 @@ namespace V16Exporter
             Microsoft.Win32.RegistryKey hklm = Microsoft.Win32.Registry.LocalMachine;
             // Throws if the key exists but the Siemens.Engineering value is missing, because
             // ToString is called on null.
-            Microsoft.Win32.RegistryKey hk = hklm.OpenSubKey(@"SOFTWARE\Siemens\Automation\Openness\16.0\PublicAPI\14.0.1.0");
-            if (hk == null)
-                return null;
-            string folder = Path.GetDirectoryName(hk.GetValue("Siemens.Engineering").ToString());
-            return folder;
+            using (Microsoft.Win32.RegistryKey hk = hklm.OpenSubKey(@"SOFTWARE\Siemens\Automation\Openness\16.0\PublicAPI\14.0.1.0"))
+            {
+                if (hk == null)
+                    return null;
+                string folder = Path.GetDirectoryName(hk.GetValue("Siemens.Engineering").ToString());
+                return folder;
+            }
         }
 
         protected override string GetOpennessSetupFolderImplementation()

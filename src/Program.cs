@@ -32,6 +32,7 @@ namespace V16Exporter
             if (hk == null)
                 return null;
             object toload = hk.GetValue(name);
+            hk.Dispose();
             if (toload != null)
             {
                 string tl = toload.ToString();
