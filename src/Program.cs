@@ -1,10 +1,8 @@
 using GenericUnits.CodeExporters;
-using GenericUnits.Utils;
 using Microsoft.Win32;
 using System;
 using System.IO;
 using System.Reflection;
-using System.Security.Principal;
 
 namespace V16Exporter
 {
@@ -14,7 +12,7 @@ namespace V16Exporter
         {
             // Registered before anything uses Openness types, so their assemblies can be resolved
             // from the install paths in the registry.
-            AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(OpennessV16Resolver);
+            AppDomain.CurrentDomain.AssemblyResolve += OpennessV16Resolver;
 
             GenericUnits.GenericDefaultEntryPoint.NoCrashReportOnFailure();
             DefaultEntryPoint.Main(args, new Exporter());
@@ -35,9 +33,7 @@ namespace V16Exporter
             hk.Dispose();
             if (toload != null)
             {
-                string tl = toload.ToString();
-                string candidate = tl;
-                string file = Path.GetFullPath(candidate);
+                string file = Path.GetFullPath(toload.ToString());
                 if (File.Exists(file))
                 {
                     return Assembly.LoadFrom(file);
