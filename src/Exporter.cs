@@ -11,7 +11,6 @@ using Siemens.Engineering.SW.Tags;
 using Siemens.Engineering.SW.Types;
 using ExcelDataReader;
 using System.Data;
-using System.Linq;
 using GenericUnits;
 using GenericUnits.Utils;
 using GenericUnits.CodeExporters;
@@ -471,8 +470,7 @@ namespace V16Exporter
             {
                 using (IExcelDataReader excelReader = ExcelReaderFactory.CreateOpenXmlReader(stream))
                 {
-                    var result = excelReader.AsDataSet();
-                    var worksheet = result.Tables[0];
+                    DataTable worksheet = excelReader.AsDataSet().Tables[0];
                     // File.OpenWrite does not truncate, so a longer file already at the target
                     // would keep its tail; GetUniqFilePath normally avoids that case.
                     using (FileStream outputStream = File.OpenWrite(targetCSV))
@@ -616,12 +614,12 @@ namespace V16Exporter
                 IEngineeringObject unit = POUEntity as IEngineeringObject;
                 POUName = unit.GetAttribute("Name") as string;
                 string tosave = GetUniqFilePath(POUName + ".xml");
-                POUType = (unit is PlcTagTable ? UnitType.Tags : UnitType.UDT);
-                POULangage = (unit is PlcTagTable ? UnitLanguage.JSON : UnitLanguage.AwlDeclaration);
+                POUType = unit is PlcTagTable ? UnitType.Tags : UnitType.UDT;
+                POULangage = unit is PlcTagTable ? UnitLanguage.JSON : UnitLanguage.AwlDeclaration;
                 POUXMLFile = Path.GetFileName(tosave);
                 // Tag tables are never marked protected, and the cast to PlcType only happens for
                 // non-tag-table units.
-                POUProtected = ((!(unit is PlcTagTable)) && (unit as PlcType).IsKnowHowProtected);
+                POUProtected = !(unit is PlcTagTable) && (unit as PlcType).IsKnowHowProtected;
 
                 Dictionary<Type, object> parameters = new Dictionary<Type, object>();
                 parameters.Add(typeof(FileInfo), new FileInfo(tosave));
@@ -739,13 +737,12 @@ namespace V16Exporter
                 {
                     foreach (DeviceItem item in device.DeviceItems)
                     {
-                        var provider = (IEngineeringServiceProvider)item;
-                        var container1 = provider.GetService<SoftwareContainer>();
-                        if (container1 != null)
+                        SoftwareContainer softwareContainer = item.GetService<SoftwareContainer>();
+                        if (softwareContainer != null)
                         {
-                            if (container1.Software is PlcSoftware)
+                            if (softwareContainer.Software is PlcSoftware)
                             {
-                                RealDevices.Add(container1.Software as PlcSoftware);
+                                RealDevices.Add(softwareContainer.Software as PlcSoftware);
                             }
                         }
                     }
@@ -782,15 +779,13 @@ namespace V16Exporter
 
         public static string GetOpennessSetupFolder()
         {
-            Microsoft.Win32.RegistryKey hklm = Microsoft.Win32.Registry.LocalMachine;
             // Throws if the key exists but the Siemens.Engineering value is missing, because
             // ToString is called on null.
-            using (Microsoft.Win32.RegistryKey hk = hklm.OpenSubKey(@"SOFTWARE\Siemens\Automation\Openness\16.0\PublicAPI\14.0.1.0"))
+            using (Microsoft.Win32.RegistryKey hk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Siemens\Automation\Openness\16.0\PublicAPI\14.0.1.0"))
             {
                 if (hk == null)
                     return null;
-                string folder = Path.GetDirectoryName(hk.GetValue("Siemens.Engineering").ToString());
-                return folder;
+                return Path.GetDirectoryName(hk.GetValue("Siemens.Engineering").ToString());
             }
         }
 
