@@ -157,9 +157,9 @@ namespace V16Exporter
             }
             else if (unknowKindParentFolder is DeviceItem)
             {
-                DeviceItem device = unknowKindParentFolder as DeviceItem;
+                DeviceItem parentItem = unknowKindParentFolder as DeviceItem;
 
-                foreach (DeviceItem deviceItem in device.Items)
+                foreach (DeviceItem deviceItem in parentItem.Items)
                 {
                     folders.Add(deviceItem.Name, deviceItem);
                 }
@@ -588,16 +588,16 @@ namespace V16Exporter
                 if (success && unit.ProgrammingLanguage == ProgrammingLanguage.SCL && !unit.IsKnowHowProtected)
                 {
                     string sclpth = GetUniqFilePath(unit.Name + ".scl");
-                    IEngineeringObject temp = unit;
+                    IEngineeringObject ancestor = unit;
                     // Walks up the parent chain to the owning PlcSoftware, because the source
                     // generator belongs to its ExternalSourceGroup.
-                    while (temp != null && !(temp is PlcSoftware))
+                    while (ancestor != null && !(ancestor is PlcSoftware))
                     {
-                        temp = temp.Parent as IEngineeringObject;
+                        ancestor = ancestor.Parent as IEngineeringObject;
                     }
-                    if (temp != null)
+                    if (ancestor != null)
                     {
-                        PlcExternalSourceSystemGroup source = (temp as PlcSoftware).ExternalSourceGroup;
+                        PlcExternalSourceSystemGroup source = (ancestor as PlcSoftware).ExternalSourceGroup;
                         source.GenerateSource(new PlcBlock[] { unit }, new FileInfo(sclpth));
                         POUSCLFile = Path.GetFileName(sclpth);
                     }
@@ -719,17 +719,17 @@ namespace V16Exporter
             }
             else if (container is DeviceUserGroup)
             {
-                DeviceUserGroup prj = container as DeviceUserGroup;
-                deviceComposition = prj.Devices;
-                foreach (DeviceGroup deviceGroup in prj.Groups)
+                DeviceUserGroup userGroup = container as DeviceUserGroup;
+                deviceComposition = userGroup.Devices;
+                foreach (DeviceGroup deviceGroup in userGroup.Groups)
                 {
                     ListExportableDevices(deviceGroup);
                 }
             }
             else if (container is DeviceGroup)
             {
-                DeviceGroup prj = container as DeviceGroup;
-                deviceComposition = prj.Devices;
+                DeviceGroup group = container as DeviceGroup;
+                deviceComposition = group.Devices;
             }
             if (deviceComposition != null)
             {
