@@ -464,9 +464,9 @@ namespace V16Exporter
         /// field is quoted only if it holds a comma or a line break. Fields are separated by ", "
         /// with a space.
         /// </summary>
-        private void XLSXToCSV(string sourceXSLX, string targetCSV)
+        private void XLSXToCSV(string sourceXLSX, string targetCSV)
         {
-            using (FileStream stream = File.OpenRead(sourceXSLX))
+            using (FileStream stream = File.OpenRead(sourceXLSX))
             {
                 using (IExcelDataReader excelReader = ExcelReaderFactory.CreateOpenXmlReader(stream))
                 {
@@ -550,13 +550,13 @@ namespace V16Exporter
                 POUType = UnitType.DocumentationBlock;
                 POULangage = UnitLanguage.AwlSource;
                 POUProtected = false;
-                // The extension string ".xslx" is passed to Openness as is and is also what
+                // The extension string ".xlsx" is passed to Openness as is and is also what
                 // Replace looks for below; both have to change together.
-                string tmp = GetUniqFilePath("Translation_" + table.RefLang.Culture.ThreeLetterISOLanguageName + "_To_" + table.Lang.Culture.ThreeLetterISOLanguageName + ".xslx");
-                string tmpcsv = tmp.Replace(".xslx", ".csv");
-                (ProjectInstance as Project).ExportProjectTexts(new FileInfo(tmp), table.RefLang.Culture, table.Lang.Culture);
-                XLSXToCSV(tmp, tmpcsv);
-                POUXMLFile = Path.GetFileName(tmpcsv);
+                string workbookPath = GetUniqFilePath("Translation_" + table.RefLang.Culture.ThreeLetterISOLanguageName + "_To_" + table.Lang.Culture.ThreeLetterISOLanguageName + ".xlsx");
+                string csvPath = workbookPath.Replace(".xlsx", ".csv");
+                (ProjectInstance as Project).ExportProjectTexts(new FileInfo(workbookPath), table.RefLang.Culture, table.Lang.Culture);
+                XLSXToCSV(workbookPath, csvPath);
+                POUXMLFile = Path.GetFileName(csvPath);
             }
             else if (POUEntity is PlcBlock)
             {
